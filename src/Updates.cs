@@ -47,11 +47,7 @@ public sealed class InstallFolder
 	public string LogPath => Path.Combine(Root, "launcher.log");
 
 	/// <summary>The install whose root is the launcher's folder.</summary>
-	public static InstallFolder ForLauncher(string launcherFolder)
-	{
-		var folder = new DirectoryInfo(Path.GetFullPath(launcherFolder));
-		return new InstallFolder(folder.FullName);
-	}
+	public static InstallFolder ForLauncher(string launcherFolder) => new(launcherFolder);
 
 	public string VersionFolder(string version) => Path.Combine(VersionsFolder, version);
 
