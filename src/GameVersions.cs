@@ -24,6 +24,6 @@ public static class GameVersions
 		var okA = TryParse(a, out var va);
 		var okB = TryParse(b, out var vb);
 		// If only one parses, it sorts later; two unparsable texts compare equal.
-		return (okA && okB) ? va!.CompareTo(vb!) : okA.CompareTo(okB);
+		return (okA && okB) ? va.CompareTo(vb) : okA.CompareTo(okB);
 	}
 }
