@@ -5,7 +5,7 @@ namespace GameUpdates;
 public static class GameVersions
 {
 	// A plain version such as "1.0.2". The version in the install path
-	// (and the client's "version" message) has to be one of these type of text,
+	// (and the client's "version" message) has to be text of this kind,
 	// so that nothing can sneak in "..\".
 	public static bool TryParse(string? text, out Version version)
 	{

@@ -13,7 +13,7 @@ public static class Platforms
 	/// </summary>
 	public static bool IsKnown(string platform) => platform is not null && All.Contains(platform);
 
-	// The main executable path for such platform inside an update folder.
+	// The main executable path for a platform inside a version folder.
 	public static string GameExecutable(string versionFolder, string platform) => platform switch
 	{
 		"macos" => Path.Combine(versionFolder, "Dradetix's Realm.app", "Contents", "MacOS", "Dradetix's Realm"),

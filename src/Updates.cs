@@ -190,7 +190,7 @@ public static class ReleaseKey
 	}
 }
 
-/// <summary>A ratio done, and how much there is, for a caller's progress bar.</summary>
+/// <summary>How much is done, and how much there is, for a caller's progress bar.</summary>
 public readonly record struct DownloadProgress(long Done, long Total)
 {
 	/// <summary>The ratio done, 0 to 1.</summary>
